@@ -1,0 +1,31 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace MobileVNC.WindowsAgent;
+
+internal static class Program
+{
+    [STAThread]
+    static async Task Main(string[] args)
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+
+        // Enable per-monitor v2 DPI awareness
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+
+        var settings = Core.AppSettings.Load();
+        var sessionManager = new Core.SessionManager(settings);
+        var trayIcon = new UI.TrayIcon(sessionManager);
+
+        // Start the agent
+        await sessionManager.StartAsync(CancellationToken.None);
+
+        // Run the message pump (blocks until exit)
+        System.Windows.Forms.Application.Run();
+
+        // Cleanup
+        await sessionManager.DisposeAsync();
+        trayIcon.Dispose();
+    }
+}
