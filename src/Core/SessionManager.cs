@@ -46,14 +46,19 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
         _settings = settings;
         _token = TokenGenerator.Generate();
         _windowEnumerator = new WindowEnumerator();
-        _captureManager = new CaptureManager();
+        _captureManager = new CaptureManager(settings);
         _axReader = new UIAutomationReader();
         _inputInjector = new InputInjector();
         _relay = new RelayClient(settings.RelayUrl, _token, this);
 
         // Relay connection events
         _relay.Connected += () => Connected?.Invoke();
-        _relay.Disconnected += (reason) => Disconnected?.Invoke(reason);
+        _relay.Disconnected += (reason) =>
+        {
+            Disconnected?.Invoke(reason);
+            // Reconnect with the same backoff, unless the agent is shutting down
+            if (!_disposed && _cts is not null) _ = Task.Run(() => _relay.ConnectWithRetryAsync(_cts.Token));
+        };
 
         // Capture frame output → relay
         _captureManager.FrameReady += OnFrameReady;
@@ -363,7 +368,7 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
                 null,
                 ErrorCode.AXActionFailed,
                 ErrorSeverity.Warning,
-                $"InputAction '{action}' failed for element '{elementId}'"));
+                $"InputAction '{action}' failed for element '{elementId}'", null!, true));
         }
     }
 

@@ -11,8 +11,7 @@ internal static class Program
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 
-        // Enable per-monitor v2 DPI awareness
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+        // Per-monitor v2 DPI awareness comes from app.manifest (dpiAwareness)
 
         var settings = Core.AppSettings.Load();
         var sessionManager = new Core.SessionManager(settings);

@@ -20,7 +20,7 @@ internal static class StartupManager
     public static void Enable()
     {
         using var key = Registry.CurrentUser.OpenSubKey(RegPath, true);
-        var exePath = Environment.ProcessPath ?? System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+        var exePath = System.Windows.Forms.Application.ExecutablePath;
         if (exePath is not null)
             key?.SetValue(RegKey, exePath);
     }

@@ -30,7 +30,7 @@ public sealed class AXTreeDiffer
         }
 
         // Find elements that were added or updated
-        foreach (var (id, currNode) in currMap)
+        foreach (var (id, currNode) in currMap.Select(kv => (kv.Key, kv.Value)))
         {
             if (!prevMap.TryGetValue(id, out var prevNode))
             {

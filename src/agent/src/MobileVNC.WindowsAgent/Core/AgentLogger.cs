@@ -30,7 +30,8 @@ public static class AgentLogger
                 if (File.Exists(LogPath) && new FileInfo(LogPath).Length > MaxLogBytes)
                 {
                     var rotated = Path.ChangeExtension(LogPath, ".1.log");
-                    File.Move(LogPath, rotated, overwrite: true);
+                    if (File.Exists(rotated)) File.Delete(rotated);
+                    File.Move(LogPath, rotated);
                 }
 
                 var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] [{level}] {message}{Environment.NewLine}";
