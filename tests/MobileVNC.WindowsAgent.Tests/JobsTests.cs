@@ -157,15 +157,15 @@ public sealed class JobsTests : IClassFixture<AgentFixture>
         string At(Func<Point> client, string x = "x", string y = "y")
         {
             var p = _agent.OnUi(() => Form.PointToScreen(client()));
-            return $"\"windowId\":{id},\"{x}\":{p.X - frame.X},\"{y}\":{p.Y - frame.Y}";
+            return $"\"{x}\":{p.X - frame.X},\"{y}\":{p.Y - frame.Y}";
         }
         void Expect(string e) => AgentFixture.Until(() => Form.Events.Contains(e), e);
 
         var before = Form.Events.Count(e => e == "press");
-        Relay.Send($$"""{"type":"click",{{At(() => new Point(Form.Press.Left + 10, Form.Press.Top + 10))}}}""");
+        Relay.Send($$"""{"type":"click","windowId":{{id}},{{At(() => new Point(Form.Press.Left + 10, Form.Press.Top + 10))}}}""");
         AgentFixture.Until(() => Form.Events.Count(e => e == "press") > before, "click");
 
-        Relay.Send($$"""{"type":"click",{{At(() => new Point(Form.Input.Left + 10, Form.Input.Top + 5))}}}""");
+        Relay.Send($$"""{"type":"click","windowId":{{id}},{{At(() => new Point(Form.Input.Left + 10, Form.Input.Top + 5))}}}""");
         AgentFixture.Until(() => _agent.OnUi(() => Form.Input.Focused), "focus");
         Relay.Send("""{"type":"typeText","text":"Hi there!"}""");
         AgentFixture.Until(() => _agent.OnUi(() => Form.Input.Text) == "Hi there!", "typeText");
@@ -173,15 +173,15 @@ public sealed class JobsTests : IClassFixture<AgentFixture>
         Expect("key A Control");
         var seen = Form.Events.Count;
         Relay.Send("""{"type":"keystroke","keyCode":255,"modifiers":["shift"]}""");
-        Relay.Send($$"""{"type":"scroll",{{At(() => new Point(Form.Input.Left + 10, Form.Input.Top + 5))}},"deltaX":0,"deltaY":120}""");
+        Relay.Send($$"""{"type":"scroll","windowId":{{id}},{{At(() => new Point(Form.Input.Left + 10, Form.Input.Top + 5))}},"deltaX":0,"deltaY":120}""");
         Expect("wheel -120");
         Assert.DoesNotContain(Form.Events.Skip(seen), e => e.StartsWith("key "));
 
-        Relay.Send($$"""{"type":"doubleClick",{{At(() => new Point(300, 150))}}}""");
+        Relay.Send($$"""{"type":"doubleClick","windowId":{{id}},{{At(() => new Point(300, 150))}}}""");
         Expect("double Left");
-        Relay.Send($$"""{"type":"rightClick",{{At(() => new Point(300, 150))}}}""");
+        Relay.Send($$"""{"type":"rightClick","windowId":{{id}},{{At(() => new Point(300, 150))}}}""");
         Expect("up Right 300,150");
-        Relay.Send($$"""{"type":"drag",{{At(() => new Point(150, 120), "startX", "startY")}},{{At(() => new Point(250, 180), "endX", "endY").Substring($"\"windowId\":{id},".Length)}}}""");
+        Relay.Send($$"""{"type":"drag","windowId":{{id}},{{At(() => new Point(150, 120), "startX", "startY")}},{{At(() => new Point(250, 180), "endX", "endY")}}}""");
         Expect("down Left 150,120");
         Expect("up Left 250,180");
     }

@@ -100,19 +100,16 @@ public sealed class CaptureManager : IDisposable
             using (var g = Graphics.FromImage(bitmap))
                 if (!visible.IsEmpty) g.CopyFromScreen(visible.Location, new Point(visible.X - rect.Left, visible.Y - rect.Top), visible.Size);
 
+            var header = FrameHeader.Build((uint)stream.WindowId, ++stream.FrameSeq,
+                (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), (ushort)width, (ushort)height);
             using var ms = new MemoryStream();
-            ms.Write(new byte[FrameHeader.Size], 0, FrameHeader.Size);
+            ms.Write(header, 0, header.Length);
             using (var quality = new EncoderParameters(1))
             {
                 quality.Param[0] = new EncoderParameter(Encoder.Quality, (long)_settings.JpegQuality);
                 bitmap.Save(ms, _jpegCodec, quality);
             }
-
-            var frame = ms.ToArray();
-            var header = FrameHeader.Build((uint)stream.WindowId, ++stream.FrameSeq,
-                (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), (ushort)width, (ushort)height);
-            Buffer.BlockCopy(header, 0, frame, 0, FrameHeader.Size);
-            FrameReady?.Invoke(stream.WindowId, frame);
+            FrameReady?.Invoke(stream.WindowId, ms.ToArray());
         }
         catch (Exception ex)
         {
