@@ -6,7 +6,7 @@ namespace MobileVNC.WindowsAgent;
 internal static class Program
 {
     [STAThread]
-    static async Task Main(string[] args)
+    static void Main(string[] args)
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
@@ -18,13 +18,13 @@ internal static class Program
         var trayIcon = new UI.TrayIcon(sessionManager);
 
         // Start the agent
-        await sessionManager.StartAsync(CancellationToken.None);
+        sessionManager.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
 
         // Run the message pump (blocks until exit)
         System.Windows.Forms.Application.Run();
 
-        // Cleanup
-        await sessionManager.DisposeAsync();
+        // Cleanup, off the ended message loop's synchronization context
+        Task.Run(() => sessionManager.DisposeAsync().AsTask()).GetAwaiter().GetResult();
         trayIcon.Dispose();
     }
 }

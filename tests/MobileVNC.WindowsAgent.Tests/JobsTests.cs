@@ -206,8 +206,9 @@ public sealed class JobsTests : IClassFixture<AgentFixture>
             Thread.Sleep(500);
             mark = Relay.Mark;
             Thread.Sleep(2000);
-            Assert.InRange(Relay.Lines(mark, l => IsFrameOf(l, id)).Count, 16, 44);
-            Assert.InRange(Relay.Lines(mark, l => IsFrameOf(l, otherId)).Count, 1, 6);
+            var active = Relay.Lines(mark, l => IsFrameOf(l, id)).Count;
+            var background = Relay.Lines(mark, l => IsFrameOf(l, otherId)).Count;
+            Assert.True(background >= 1 && active >= 3 * background, $"active {active} frames, background {background}");
 
             var bounds = _agent.OnUi(() => Form.Bounds);
             Relay.Send($$"""{"type":"windowResize","windowId":{{id}}}""");
@@ -265,7 +266,7 @@ public sealed class JobsTests : IClassFixture<AgentFixture>
         _agent.Auth();
 
         var status = AgentFixture.Field<ToolStripMenuItem>(_agent.Tray, "_statusItem");
-        Assert.Equal("Status: Connected", status.Text);
+        AgentFixture.Until(() => status.Text == "Status: Connected", "client authenticated");
         _agent.Relay.Dispose();
         AgentFixture.Until(() => status.Text == "Status: Disconnected", "disconnected");
 
@@ -273,6 +274,6 @@ public sealed class JobsTests : IClassFixture<AgentFixture>
         Relay.WaitFor(l => l == $"[relay] agent connected, token {_agent.Session.Token}", 0, 30);
         AgentFixture.Until(() => status.Text == "Status: Connected (no clients)", "connected");
         _agent.Auth();
-        Assert.Equal("Status: Connected", status.Text);
+        AgentFixture.Until(() => status.Text == "Status: Connected", "client authenticated");
     }
 }

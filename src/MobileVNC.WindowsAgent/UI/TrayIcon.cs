@@ -69,10 +69,11 @@ public sealed class TrayIcon : IDisposable
 
         _notifyIcon.DoubleClick += (_, _) => ShowStatusForm();
 
-        // Subscribe to session events
-        session.Connected += OnConnected;
-        session.Disconnected += OnDisconnected;
-        session.ClientAuthenticated += OnClientAuthenticated;
+        // Subscribe to session events; they come on the relay's threads and are run on this UI thread
+        var ui = SynchronizationContext.Current;
+        session.Connected += () => ui.Post(_ => OnConnected(), null);
+        session.Disconnected += reason => ui.Post(_ => OnDisconnected(reason), null);
+        session.ClientAuthenticated += () => ui.Post(_ => OnClientAuthenticated(), null);
 
         // Set initial icon
         UpdateIcon();
@@ -152,10 +153,6 @@ public sealed class TrayIcon : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-
-        _session.Connected -= OnConnected;
-        _session.Disconnected -= OnDisconnected;
-        _session.ClientAuthenticated -= OnClientAuthenticated;
 
         _notifyIcon.Visible = false;
         _notifyIcon.Dispose();
