@@ -89,15 +89,22 @@ BOOL IsWindowVisible(void *hwnd)
     return leave() && viewable;
 }
 
-BOOL IsIconic(void *hwnd)
+/* The first 32-bit item of a window property; 0 when the window has none. */
+static long first_long(Window w, const char *name, Atom type)
 {
-    Atom type; int format; unsigned long count, after; unsigned char *data = NULL;
-    int iconic = 0;
-    if (enter() && XGetWindowProperty(dpy, (Window)hwnd, XInternAtom(dpy, "WM_STATE", False), 0, 1, False,
-            AnyPropertyType, &type, &format, &count, &after, &data) == Success && data) {
-        iconic = count && format == 32 && *(long *)data == IconicState;
+    Atom actual; int format; unsigned long count, after; unsigned char *data = NULL;
+    long value = 0;
+    if (XGetWindowProperty(dpy, w, XInternAtom(dpy, name, False), 0, 1, False,
+            type, &actual, &format, &count, &after, &data) == Success && data) {
+        if (count && format == 32) value = *(long *)data;
         XFree(data);
     }
+    return value;
+}
+
+BOOL IsIconic(void *hwnd)
+{
+    int iconic = enter() && first_long((Window)hwnd, "WM_STATE", AnyPropertyType) == IconicState;
     return leave() && iconic;
 }
 
@@ -158,13 +165,7 @@ BOOL GetWindowRect(void *hwnd, RECT *rect)
 
 uint32_t GetWindowThreadProcessId(void *hwnd, uint32_t *pid)
 {
-    Atom type; int format; unsigned long count, after; unsigned char *data = NULL;
-    uint32_t found = 0;
-    if (enter() && XGetWindowProperty(dpy, (Window)hwnd, XInternAtom(dpy, "_NET_WM_PID", False), 0, 1, False,
-            XA_CARDINAL, &type, &format, &count, &after, &data) == Success && data) {
-        if (count && format == 32) found = (uint32_t)*(long *)data;
-        XFree(data);
-    }
+    uint32_t found = enter() ? (uint32_t)first_long((Window)hwnd, "_NET_WM_PID", XA_CARDINAL) : 0;
     if (!leave()) found = 0;
     if (pid) *pid = found;
     return found;
