@@ -137,44 +137,48 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
         {
             var rootNode = _axReader.ReadTree(hwnd);
 
+            // The timer and the focus handler run on different threads, and a slow read can overlap the next tick
+            lock (_lastAxTree)
+            {
 #pragma warning disable CS8714
-            _lastAxTree.TryGetValue(windowId, out var lastRoot);
-            if (lastRoot is null || rootNode is null)
-            {
-                if (rootNode is not null)
+                _lastAxTree.TryGetValue(windowId, out var lastRoot);
+                if (lastRoot is null || rootNode is null)
                 {
-                    // First read — send full snapshot
-                    var seq = Interlocked.Increment(ref _axSeq);
-                    var ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                    var snapshot = new ServerMessage.AXTreeSnapshot(windowId, seq, ts, rootNode);
-                    _ = _relay.SendServerMessageAsync(snapshot);
-                }
-#pragma warning restore CS8714
-            }
-            else
-            {
-                // Compute diff
-                var changes = AXTreeDiffer.Diff(lastRoot, rootNode);
-                var seq = Interlocked.Increment(ref _axSeq);
-                var ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-
-                if (changes is null || (changes.Count == 0 && rootNode is not null))
-                {
-                    // Threshold exceeded — send full snapshot; no changes — skip
-                    if (changes is null)
+                    if (rootNode is not null)
                     {
+                        // First read — send full snapshot
+                        var seq = Interlocked.Increment(ref _axSeq);
+                        var ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                         var snapshot = new ServerMessage.AXTreeSnapshot(windowId, seq, ts, rootNode);
                         _ = _relay.SendServerMessageAsync(snapshot);
                     }
+#pragma warning restore CS8714
                 }
                 else
                 {
-                    var delta = new ServerMessage.AXTreeDelta(windowId, seq, ts, changes);
-                    _ = _relay.SendServerMessageAsync(delta);
-                }
-            }
+                    // Compute diff
+                    var changes = AXTreeDiffer.Diff(lastRoot, rootNode);
+                    var seq = Interlocked.Increment(ref _axSeq);
+                    var ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-            _lastAxTree[windowId] = rootNode;
+                    if (changes is null || (changes.Count == 0 && rootNode is not null))
+                    {
+                        // Threshold exceeded — send full snapshot; no changes — skip
+                        if (changes is null)
+                        {
+                            var snapshot = new ServerMessage.AXTreeSnapshot(windowId, seq, ts, rootNode);
+                            _ = _relay.SendServerMessageAsync(snapshot);
+                        }
+                    }
+                    else
+                    {
+                        var delta = new ServerMessage.AXTreeDelta(windowId, seq, ts, changes);
+                        _ = _relay.SendServerMessageAsync(delta);
+                    }
+                }
+
+                _lastAxTree[windowId] = rootNode;
+            }
         }
         catch
         {
@@ -295,7 +299,7 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
             _captureManager.SetFps(windowId, 20);
 
             // Reset AX tree for this window so next poll sends snapshot
-            _lastAxTree.Remove(windowId);
+            lock (_lastAxTree) _lastAxTree.Remove(windowId);
         }
 
         return Task.CompletedTask;

@@ -40,6 +40,11 @@ public sealed class AutomationElement
         ? AutomationElementInformation.OfWindow(_hwnd)
         : OnUi(Control, () => AutomationElementInformation.OfControl(Control));
 
+    /// <summary>
+    /// Unique among the desktop's elements while the element lives: its window handle.
+    /// </summary>
+    public int[] GetRuntimeId() => new[] { (Control is null ? _hwnd : OnUi(Control, () => Control.Handle)).ToInt32() };
+
     public object GetCurrentPropertyValue(AutomationProperty property, bool ignoreDefaultValue) => property.Read(this);
 
     public bool TryGetCurrentPattern(AutomationPattern pattern, out object patternObject)

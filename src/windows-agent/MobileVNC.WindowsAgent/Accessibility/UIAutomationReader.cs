@@ -139,8 +139,8 @@ public sealed class UIAutomationReader
             var id = info.AutomationId;
             if (string.IsNullOrEmpty(id))
             {
-                // Generate an ID from class name + control type + name hash
-                id = $"{info.ClassName}:{info.ControlType.Id}:{info.Name?.GetHashCode():x8}";
+                // Generate an ID from class name + control type + name hash + runtime ID (tells alike siblings apart)
+                id = $"{info.ClassName}:{info.ControlType.Id}:{info.Name?.GetHashCode():x8}:{string.Join(".", el.GetRuntimeId())}";
             }
 
             return new AXNode(
