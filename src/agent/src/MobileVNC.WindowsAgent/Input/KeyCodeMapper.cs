@@ -62,79 +62,79 @@ public static class KeyCodeMapper
         >= 48 and <= 57 => (ushort)(0x30 + (jsKeyCode - 48)),
 
         // Numpad 0-9 (JS 96-105 → VK_NUMPAD0-NUMPAD9 0x60-0x69)
-        >= 96 and <= 105 => (ushort)(0x60 + (jsKeyCode - 96)),
+        >= 96 and <= 105 => (ushort)(VK_NUMPAD0 + (jsKeyCode - 96)),
 
         // Numpad operators
-        106 => 0x6A, // *
-        107 => 0x6B, // +
-        109 => 0x6D, // -
-        110 => 0x6E, // .
-        111 => 0x6F, // /
+        106 => VK_MULTIPLY, // *
+        107 => VK_ADD, // +
+        109 => VK_SUBTRACT, // -
+        110 => VK_DECIMAL, // .
+        111 => VK_DIVIDE, // /
 
         // F-keys (JS 112-123 → VK_F1-VK_F12 0x70-0x7B)
-        >= 112 and <= 123 => (ushort)(0x70 + (jsKeyCode - 112)),
+        >= 112 and <= 123 => (ushort)(VK_F1 + (jsKeyCode - 112)),
 
         // Backspace
-        8 => 0x08,
+        8 => VK_BACK,
 
         // Tab
-        9 => 0x09,
+        9 => VK_TAB,
 
         // Enter
-        13 => 0x0D,
+        13 => VK_RETURN,
 
         // Shift
-        16 => 0x10, // VK_SHIFT
+        16 => VK_SHIFT,
 
         // Control
-        17 => 0x11, // VK_CONTROL
+        17 => VK_CONTROL,
 
         // Alt
-        18 => 0x12, // VK_MENU
+        18 => VK_MENU,
 
         // Pause
-        19 => 0x13,
+        19 => VK_PAUSE,
 
         // Caps Lock
-        20 => 0x14,
+        20 => VK_CAPITAL,
 
         // Escape
-        27 => 0x1B,
+        27 => VK_ESCAPE,
 
         // Space
-        32 => 0x20,
+        32 => VK_SPACE,
 
         // Page Up
-        33 => 0x21,
+        33 => VK_PRIOR,
 
         // Page Down
-        34 => 0x22,
+        34 => VK_NEXT,
 
         // End
-        35 => 0x23,
+        35 => VK_END,
 
         // Home
-        36 => 0x24,
+        36 => VK_HOME,
 
         // Arrow keys
-        37 => 0x25, // Left
-        38 => 0x26, // Up
-        39 => 0x27, // Right
-        40 => 0x28, // Down
+        37 => VK_LEFT, // Left
+        38 => VK_UP, // Up
+        39 => VK_RIGHT, // Right
+        40 => VK_DOWN, // Down
 
         // Insert
-        45 => 0x2D,
+        45 => VK_INSERT,
 
         // Delete
-        46 => 0x2E,
+        46 => VK_DELETE,
 
         // Meta/Win
-        91 => 0x5B, // VK_LWIN
-        92 => 0x5C, // VK_RWIN
+        91 => VK_LWIN,
+        92 => VK_RWIN,
 
         // Num Lock, Scroll Lock
-        144 => 0x90,
-        145 => 0x91,
+        144 => VK_NUMLOCK,
+        145 => VK_SCROLL,
 
         // Semicolon
         186 => 0xBA,
