@@ -281,7 +281,7 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
         try
         {
             User32.SetForegroundWindow(hwnd);
-            User32.ShowWindow(hwnd, 9); // SW_RESTORE
+            User32.ShowWindow(hwnd, User32.SW_RESTORE);
         }
         catch { }
 
@@ -308,14 +308,14 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
     public Task HandleWindowResize(int windowId)
     {
         if (!_authenticated) return Task.CompletedTask;
-        try { User32.ShowWindow(new IntPtr(windowId), 3); /* SW_MAXIMIZE */ } catch { }
+        try { User32.ShowWindow(new IntPtr(windowId), User32.SW_MAXIMIZE); } catch { }
         return Task.CompletedTask;
     }
 
     public Task HandleWindowRestore(int windowId)
     {
         if (!_authenticated) return Task.CompletedTask;
-        try { User32.ShowWindow(new IntPtr(windowId), 9); /* SW_RESTORE */ } catch { }
+        try { User32.ShowWindow(new IntPtr(windowId), User32.SW_RESTORE); } catch { }
         return Task.CompletedTask;
     }
 
