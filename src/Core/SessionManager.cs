@@ -6,7 +6,6 @@ using MobileVNC.WindowsAgent.Input;
 using MobileVNC.WindowsAgent.Network;
 using MobileVNC.WindowsAgent.Native;
 using MobileVNC.WindowsAgent.Protocol;
-using ServerMessage = MobileVNC.WindowsAgent.Protocol.ServerMessage;
 
 namespace MobileVNC.WindowsAgent.Core;
 
@@ -140,7 +139,6 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
             // The timer and the focus handler run on different threads, and a slow read can overlap the next tick
             lock (_lastAxTree)
             {
-#pragma warning disable CS8714
                 _lastAxTree.TryGetValue(windowId, out var lastRoot);
                 if (lastRoot is null || rootNode is null)
                 {
@@ -152,7 +150,6 @@ public sealed class SessionManager : IMessageHandler, IAsyncDisposable
                         var snapshot = new ServerMessage.AXTreeSnapshot(windowId, seq, ts, rootNode);
                         _ = _relay.SendServerMessageAsync(snapshot);
                     }
-#pragma warning restore CS8714
                 }
                 else
                 {
